@@ -72,10 +72,8 @@ namespace UpdateConsole
                     Console.WriteLine();
                     Console.Write("Aggiornamento riuscito. Riavvio dell'applicazione in corso...");
 
-                    // The install folder and executable name are joined with no separator, so
-                    // field 1 must end with one. "updated" tells the restarted application that
-                    // the update ran.
-                    Process.Start(paths_temp[1] + paths_temp[2], "updated");
+                    // "updated" tells the restarted application that the update ran.
+                    Process.Start(Path.Combine(paths_temp[1], paths_temp[2]), "updated");
 
                     Console.WriteLine(" OK");
 
