@@ -50,12 +50,16 @@ namespace UpdateConsole
                         Console.WriteLine("Il processo " + paths_temp[2] + " è ancora in esecuzione. Nuovo tentativo in corso... ");
                         System.Threading.Thread.Sleep(2000);
                     }
+
+                    foreach (var process in processe)
+                        process.Dispose();
                 }
 
                 // Kill the process
                 foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(paths_temp[2])))
                 {
                     process.Kill();
+                    process.Dispose();
                     Console.WriteLine("Il processo è stato terminato. Prosecuzione della procedura di aggiornamento...");
                     System.Threading.Thread.Sleep(2000);
                     
