@@ -44,14 +44,14 @@ namespace UpdateConsole
                 // seconds.
                 for (int i = 1; i <= 5; i++)
                 {
-                    Process[] processe = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(paths_temp[2]));
-                    if (processe.Length != 0)
+                    Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(paths_temp[2]));
+                    if (processes.Length != 0)
                     {
                         Console.WriteLine("Il processo " + paths_temp[2] + " è ancora in esecuzione. Nuovo tentativo in corso... ");
                         System.Threading.Thread.Sleep(2000);
                     }
 
-                    foreach (var process in processe)
+                    foreach (var process in processes)
                         process.Dispose();
                 }
 
