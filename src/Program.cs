@@ -26,18 +26,14 @@ namespace UpdateConsole
 
             try
             {
-                string paths = "";
-
                 Console.WriteLine("## Updater " + Assembly.GetExecutingAssembly().GetName().Version + " - di Mario Bianchi ##");
                 Console.WriteLine();
-
-                paths = File.ReadAllText("update.temp");
 
                 string[] paths_temp;
 
                 // update.temp holds staging folder|install folder|executable name. Fields 0 to 2
                 // must be present, or indexing throws and the catch reports the error.
-                paths_temp = paths.Split('|');
+                paths_temp = File.ReadAllText("update.temp").Split('|');
 
                 // Checks five times for the application by executable name without extension,
                 // waiting 2 seconds after each check that finds it, so it waits at most about 10
